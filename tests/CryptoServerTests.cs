@@ -135,6 +135,7 @@ namespace MchdCryptoServer.Tests
             var signed = Value<string>(SignSoap(SignerHex));
             Assert.True(Value<bool>(_server.VerifySoapMessageSign(signed)));
             Assert.False(Value<bool>(_server.VerifySoapMessageSign(signed.Replace("Доверенность", "Доверенности"))));
+            Assert.False(Value<bool>(_server.VerifySoapMessageSign(signed.Replace("<SignatureValue>", "<SignatureValue>AAAA"))));
             Fails(SignSoap(SignerHex, "Other CSP"));
         }
 
