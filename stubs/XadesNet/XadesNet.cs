@@ -77,7 +77,8 @@ namespace XadesNet
 {
     public class XadesService
     {
-        internal const string Namespaces = "xmlns:xades=\"http://uri.etsi.org/01903/v1.3.2#\" xmlns:ds=\"" + SignedXml.XmlDsigNamespaceUrl + "\"";
+        internal const string XadesNamespace = "http://uri.etsi.org/01903/v1.3.2#";
+        internal const string Namespaces = "xmlns:xades=\"" + XadesNamespace + "\" xmlns:ds=\"" + SignedXml.XmlDsigNamespaceUrl + "\"";
 
         public SignatureDocument Sign(Stream input, SignatureParameters parameters)
         {
@@ -87,7 +88,7 @@ namespace XadesNet
             var digestMethod = parameters.DigestMethod.Uri;
             var id = Guid.NewGuid().ToString("N");
 
-            var qualifying = document.CreateElement("xades:QualifyingProperties", "http://uri.etsi.org/01903/v1.3.2#");
+            var qualifying = document.CreateElement("xades:QualifyingProperties", XadesNamespace);
             qualifying.SetAttribute("Target", "#Signature-" + id);
             qualifying.InnerXml = $"<xades:SignedProperties {Namespaces} Id=\"SignedProperties-{id}\"><xades:SignedSignatureProperties>"
                 + $"<xades:SigningTime>{XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)}</xades:SigningTime>"
@@ -189,7 +190,7 @@ namespace XadesNet.Upgraders
             unsigned.InnerXml = $"<xades:UnsignedProperties {XadesService.Namespaces}><xades:UnsignedSignatureProperties><xades:SignatureTimeStamp>"
                 + $"<ds:CanonicalizationMethod Algorithm=\"{SignedXml.XmlDsigExcC14NTransformUrl}\" /><xades:EncapsulatedTimeStamp>{Convert.ToBase64String(token)}"
                 + "</xades:EncapsulatedTimeStamp></xades:SignatureTimeStamp></xades:UnsignedSignatureProperties></xades:UnsignedProperties>";
-            signature.GetElementsByTagName("QualifyingProperties", "http://uri.etsi.org/01903/v1.3.2#")[0].AppendChild(unsigned);
+            signature.GetElementsByTagName("QualifyingProperties", XadesService.XadesNamespace)[0].AppendChild(unsigned);
         }
     }
 }

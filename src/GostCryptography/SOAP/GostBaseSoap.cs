@@ -34,7 +34,6 @@ namespace GostCryptography.SOAP
 
     public class GostEncryptSoap(TextWriter debug) : GostBaseSoap
     {
-
         public string EncryptMsg(string cryptoProvider, string receiverCert, string senderCert, string message)
         {
             SetProvider(cryptoProvider);
