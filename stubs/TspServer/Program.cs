@@ -37,7 +37,7 @@ namespace TspServer
         }
 
         // signed by a key and certificate (extended key usage timeStamping, critical) made here
-        public static HttpListener Start(string url)
+        public static void Start(string url)
         {
             var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=Test TSA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -63,7 +63,6 @@ namespace TspServer
                     context.Response.Close(response.GetEncoded(), false);
                 }
             });
-            return listener;
         }
     }
 }

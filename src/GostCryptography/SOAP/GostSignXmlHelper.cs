@@ -48,7 +48,6 @@ namespace GostCryptography.SOAP
             SetWsuId(token, _tokenId);
             token.InnerText = Convert.ToBase64String(_certificate.RawData);
             header.PrependChild(_security);
-            _debug.WriteLine($"wsse:Security with token {_tokenId} added");
             return document;
         }
 
@@ -88,7 +87,6 @@ namespace GostCryptography.SOAP
 
             signedXml.ComputeSignature();
             _security.AppendChild(_message.ImportNode(signedXml.GetXml(), true));
-            _debug.WriteLine($"#{_id} signed");
         }
 
         public XmlDocument GetMessage() => _message;
