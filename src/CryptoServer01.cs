@@ -277,10 +277,10 @@ namespace MchdCryptoServer
                         {
                             var certificateStr = Convert.FromBase64String(referenceElement.InnerText);
                             var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateStr);
-                            File.AppendAllLines(@"C:\Users\Public\WriteLines.txt", new[] {"try to check signature", referenceList[0].OuterXml, referenceElement.OuterXml, X509CertificateHelper.GetPublicKeyAlgorithm(certificate).SignatureAlgorithm});
+                            debug.WriteLine(string.Join(Environment.NewLine, "try to check signature", referenceList[0].OuterXml, referenceElement.OuterXml, X509CertificateHelper.GetPublicKeyAlgorithm(certificate).SignatureAlgorithm));
                             var result = signedXml.CheckSignature(X509CertificateHelper.GetPublicKeyAlgorithm(certificate));
                             
-                            File.AppendAllLines(@"C:\Users\Public\WriteLines.txt", new[] { "signature is checked!!" });
+                            debug.WriteLine("signature is checked!!");
                             signatureIsChecked = result;
                         }
                     }

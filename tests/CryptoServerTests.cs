@@ -123,6 +123,7 @@ namespace MchdCryptoServer.Tests
         {
             var signed = Value<string>(SignSoap(SignerHex));
             Assert.True(Value<bool>(_server.VerifySoapMessageSign(signed)));
+            Assert.False(File.Exists(@"C:\Users\Public\WriteLines.txt"));
             Assert.False(Value<bool>(_server.VerifySoapMessageSign(signed.Replace("Доверенность", "Доверенности"))));
         }
 
