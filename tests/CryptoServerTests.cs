@@ -124,6 +124,8 @@ namespace MchdCryptoServer.Tests
             var signed = Value<string>(SignSoap(SignerHex));
             Assert.True(Value<bool>(_server.VerifySoapMessageSign(signed)));
             Assert.False(File.Exists(@"C:\Users\Public\WriteLines.txt"));
+            // an untrusted certificate
+            Assert.False(Value<bool>(_server.VerifySoapMessageSign(Value<string>(SignSoap(ReceiverHex)))));
             Assert.False(Value<bool>(_server.VerifySoapMessageSign(signed.Replace("Доверенность", "Доверенности"))));
         }
 

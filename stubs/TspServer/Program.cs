@@ -1,5 +1,5 @@
-// Stand-in program for the test environment: installs stubs/certs into the Personal store and the CSP stand-in's
-// key containers, then serves RFC 3161 time stamps on the loopback URL given as its argument until stopped.
+// Stand-in program for the test environment: installs stubs/certs (signer also as a trusted root) and the CSP
+// stand-in's key containers, then serves RFC 3161 time stamps on the loopback URL given as its argument until stopped.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -25,10 +25,10 @@ namespace TspServer
         {
             var containers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GostCsp");
             Directory.CreateDirectory(containers);
-            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            foreach (var name in new[] { "signer", "receiver" })
+            foreach (var (name, storeName) in new[] { ("signer", StoreName.My), ("receiver", StoreName.My), ("signer", StoreName.Root) })
             {
+                using var store = new X509Store(storeName, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
                 var path = Path.Combine(AppContext.BaseDirectory, "certs", name);
                 var certificate = X509CertificateLoader.LoadCertificateFromFile(path + ".cer");
                 store.Add(certificate);
