@@ -54,7 +54,7 @@ namespace MchdCryptoServer.Tests
 
         // with useProxy, a proxy where nothing listens
         private string SignXml(string certificate, bool useProxy, string tspUrl) =>
-            _server.SignXml(Provider, Message, certificate, useProxy, "127.0.0.1", FreePort(), useProxy, "user", "password", tspUrl);
+            _server.SignXml(Provider, Message, certificate, useProxy, useProxy ? "127.0.0.1" : "", FreePort(), useProxy, "user", "password", tspUrl);
 
         private string SignSoap(string certificate) =>
             _server.SignSoapMessage(Provider, Message, certificate, XPath, "body-1", "actor");

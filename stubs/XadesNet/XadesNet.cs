@@ -143,10 +143,10 @@ namespace XadesNet.Clients
             generator.SetCertReq(true);
             var request = generator.Generate(digestOid, hash, new BigInteger(64, new SecureRandom()));
 
-            var webProxy = new WebProxy(proxy.Host, proxy.Port);
+            var webProxy = proxy.UserProxy ? new WebProxy(proxy.Host, proxy.Port) : null;
             if (proxy.UserProxyAuth)
-                webProxy.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
-            using var client = new HttpClient(new HttpClientHandler { UseProxy = proxy.UserProxy, Proxy = proxy.UserProxy ? webProxy : null });
+                webProxy?.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
+            using var client = new HttpClient(new HttpClientHandler { UseProxy = proxy.UserProxy, Proxy = webProxy });
             var content = new ByteArrayContent(request.GetEncoded());
             content.Headers.ContentType = new MediaTypeHeaderValue("application/timestamp-query");
             var httpResponse = client.PostAsync(url, content).GetAwaiter().GetResult().EnsureSuccessStatusCode();
