@@ -278,10 +278,9 @@ namespace MchdCryptoServer
                             var certificateStr = Convert.FromBase64String(referenceElement.InnerText);
                             var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateStr);
                             debug.WriteLine(string.Join(Environment.NewLine, "try to check signature", referenceList[0].OuterXml, referenceElement.OuterXml, X509CertificateHelper.GetPublicKeyAlgorithm(certificate).SignatureAlgorithm));
-                            var result = signedXml.CheckSignature(X509CertificateHelper.GetPublicKeyAlgorithm(certificate)) && certificate.Verify();
+                            signatureIsChecked = signedXml.CheckSignature(X509CertificateHelper.GetPublicKeyAlgorithm(certificate)) && certificate.Verify();
                             
                             debug.WriteLine("signature is checked!!");
-                            signatureIsChecked = result;
                         }
                     }
                 }
