@@ -275,8 +275,8 @@ namespace MchdCryptoServer
                         var referenceElement = signedXml.GetIdElement(messageDoc, referenceUri.Substring(1));
                         if (referenceElement != null)
                         {
-                            var certificateStr = Convert.FromBase64String(referenceElement.InnerText);
-                            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateStr);
+                            var certificateData = Convert.FromBase64String(referenceElement.InnerText);
+                            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateData);
                             debug.WriteLine(string.Join(Environment.NewLine, "try to check signature", referenceList[0].OuterXml, referenceElement.OuterXml, X509CertificateHelper.GetPublicKeyAlgorithm(certificate).SignatureAlgorithm));
                             signatureIsChecked = signedXml.CheckSignature(X509CertificateHelper.GetPublicKeyAlgorithm(certificate)) && certificate.Verify();
                             
